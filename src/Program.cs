@@ -42,7 +42,14 @@ namespace Venus_Bin_Encryption
             {
                 readFileName = args[0];
                 wirteFileName = args[2];
-                EncrypBinFile(readFileName, wirteFileName);
+                if (Path.GetExtension(readFileName).Equals(".hex", StringComparison.OrdinalIgnoreCase))
+                {
+                    EncrypHexFile(readFileName, wirteFileName);
+                }
+                else
+                {
+                    EncrypBinFile(readFileName, wirteFileName);
+                }
             }
         }
 
