@@ -32,10 +32,10 @@ namespace Venus_Bin_Encryption
                 }
             }
 
-            if (args.Length != 3)
+            if (args.Length != 3 || "-o" != args[1])
             {
                 Console.WriteLine("Invalid parameters! ex. Zeus_Bin_Enc.exe input_file.bin -o output_file.bin");
-                while (true) ;
+                return;
             }
 
             if ("-o" == args[1])
