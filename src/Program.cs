@@ -88,6 +88,10 @@ namespace Venus_Bin_Encryption
                     }
                 }
             }
+            else
+            {
+                throw new FileNotFoundException("Could not find file '" + _fileName + "'.", _fileName);
+            }
         }
 
 

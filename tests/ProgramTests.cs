@@ -72,12 +72,13 @@ public class ProgramTests
     }
 
     [Fact]
-    public void MissingInputWritesEmptyOutput()
+    public void MissingInputIsReportedAndWritesNoOutput()
     {
         string output = Path.Combine(dir, "OUT.bin");
 
-        Run(Path.Combine(dir, "missing.bin"), "-o", output);
+        var error = Assert.Throws<TargetInvocationException>(() => Run(Path.Combine(dir, "missing.bin"), "-o", output));
 
-        Assert.Empty(File.ReadAllBytes(output));
+        Assert.IsType<FileNotFoundException>(error.InnerException);
+        Assert.False(File.Exists(output));
     }
 }
