@@ -6,7 +6,7 @@ namespace Venus_Bin_Encryption
     class Program
     {
         static string readFileName = "Zeus.bin";
-        static string wirteFileName = "Zeus_enc.bin";
+        static string writeFileName = "Zeus_enc.bin";
 
         private const string TOOL_VERSION = "V0.0.1";
         private const byte ENC_MAX_SIZE = 20;
@@ -41,14 +41,14 @@ namespace Venus_Bin_Encryption
             if ("-o" == args[1])
             {
                 readFileName = args[0];
-                wirteFileName = args[2];
+                writeFileName = args[2];
                 if (Path.GetExtension(readFileName).Equals(".hex", StringComparison.OrdinalIgnoreCase))
                 {
-                    EncrypHexFile(readFileName, wirteFileName);
+                    EncryptHexFile(readFileName, writeFileName);
                 }
                 else
                 {
-                    EncrypBinFile(readFileName, wirteFileName);
+                    EncryptBinFile(readFileName, writeFileName);
                 }
             }
         }
@@ -107,7 +107,7 @@ namespace Venus_Bin_Encryption
         }
 
 
-        private static byte CalulateCheckSum(byte[] data, int length)
+        private static byte CalculateCheckSum(byte[] data, int length)
         {
             byte sum = 0;
 
@@ -123,7 +123,7 @@ namespace Venus_Bin_Encryption
         }
 
 
-        private static void EncrypBinFile(string _inFileName, string _outFileName)
+        private static void EncryptBinFile(string _inFileName, string _outFileName)
         {
             byte[] unEncData = null;
             byte[] encData = null;
@@ -144,7 +144,7 @@ namespace Venus_Bin_Encryption
         }
 
 
-        private static void EncrypHexFile(string _inFileName, string _outFileName)
+        private static void EncryptHexFile(string _inFileName, string _outFileName)
         {
 
 
@@ -212,7 +212,7 @@ namespace Venus_Bin_Encryption
                                 enc_key %= ENC_MAX_SIZE;
                             }
 
-                            byte checkSumdata = CalulateCheckSum(data, length + 4);
+                            byte checkSumdata = CalculateCheckSum(data, length + 4);
 
                             data[length + 4] = checkSumdata;
 
