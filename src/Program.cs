@@ -73,19 +73,11 @@ namespace Venus_Bin_Encryption
         {
             if (File.Exists(_fileName))
             {
-                uint count = 0;
-
                 using (BinaryReader b = new BinaryReader(File.Open(_fileName, FileMode.Open)))
                 {
 
-                    _readBytes = new byte[_readLength];
                     _readLength = (int)b.BaseStream.Length;
                     _readBytes = b.ReadBytes(_readLength);
-
-                    foreach (byte _b in _readBytes)
-                    {
-                        count++;
-                    }
                 }
             }
             else
